@@ -1,0 +1,3 @@
+namespace TaskBoard.Models {
+    public enum TaskStatus { Todo, InProgress, Done, Stuck }
+}
