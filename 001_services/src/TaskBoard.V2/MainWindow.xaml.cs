@@ -895,6 +895,9 @@ public partial class MainWindow : Window
         return 2d * intersection / (leftParts.Count + rightParts.Count);
     }
 
+    private static string NormalizeForComparison(string? value) =>
+        string.Concat((value ?? "").ToLowerInvariant().Where(ch => !char.IsWhiteSpace(ch) && !char.IsPunctuation(ch)));
+
     private static HashSet<string> ToBigrams(string value)
     {
         var parts = new HashSet<string>(StringComparer.Ordinal);

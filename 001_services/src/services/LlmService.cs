@@ -42,7 +42,8 @@ public sealed class LlmService
                 allMessages.Add(new { role = chatRole, content = chatContent });
             }
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, DeepSeekUrl);
+            using var request = new HttpRequestMessage(HttpMethod.Post,
+                Environment.GetEnvironmentVariable("TASKBOARD_DEEPSEEK_URL") ?? DeepSeekUrl);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
             request.Content = new StringContent(JsonSerializer.Serialize(new
                 {

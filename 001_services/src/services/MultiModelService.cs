@@ -48,7 +48,8 @@ public sealed class MultiModelService
         var key = GetKey(definition.EnvironmentVariable);
         if (string.IsNullOrWhiteSpace(key)) throw new InvalidOperationException($"请先在设置中配置 {definition.Name} API Key。");
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, definition.Endpoint);
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            System.Environment.GetEnvironmentVariable($"TASKBOARD_{provider.ToUpperInvariant()}_URL") ?? definition.Endpoint);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
         var actualModel = string.IsNullOrWhiteSpace(model) ? definition.DefaultModel : model;
         var body = provider.Equals("openai", StringComparison.OrdinalIgnoreCase)

@@ -28,7 +28,8 @@ public sealed class WeatherService
     {
         try
         {
-            var result = await Client.GetStringAsync("https://wttr.in/?format=%C+%t&lang=zh");
+            var result = await Client.GetStringAsync(
+                Environment.GetEnvironmentVariable("TASKBOARD_WEATHER_URL") ?? "https://wttr.in/?format=%C+%t&lang=zh");
             _cachedWeather = result.Trim();
             _lastFetch = DateTime.Now;
         }

@@ -160,7 +160,12 @@ public sealed class TaskToolService
             StatusRevision = current.StatusRevision,
             LastCheckinAt = current.LastCheckinAt,
             LastCheckinStatusAt = current.LastCheckinStatusAt,
-            LastCheckinStatusRevision = current.LastCheckinStatusRevision
+            LastCheckinStatusRevision = current.LastCheckinStatusRevision,
+            DueDate = current.DueDate,
+            DailyPriority = current.DailyPriority,
+            DailyPriorityDate = current.DailyPriorityDate,
+            IsDailyRecurring = current.IsDailyRecurring,
+            DailyRecurrenceSeriesId = current.DailyRecurrenceSeriesId
         };
         mutate(updated);
         _data.UpdateTask(updated);
