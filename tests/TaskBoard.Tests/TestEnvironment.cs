@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using TaskBoard.Stubs;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,8 +17,6 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("HOME", Root);
-        Environment.SetEnvironmentVariable("TASKBOARD_WEATHER_URL", "http://127.0.0.1:9/");
-        Environment.SetEnvironmentVariable("TASKBOARD_DEEPSEEK_API_KEY", null);
         UseFreshFolder();
     }
 
@@ -23,10 +24,29 @@ internal static class TestEnvironment
     public static string UseFreshFolder()
     {
         var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("TASKBOARD_WEATHER_URL", "http://127.0.0.1:9/");
+        Environment.SetEnvironmentVariable("TASKBOARD_DEEPSEEK_API_KEY", null);
+        Environment.SetEnvironmentVariable("TASKBOARD_OPENAI_API_KEY", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(folder, "config")).FullName);
         Environment.SetEnvironmentVariable("TASKBOARD_ROUNDTABLE_DIR", Path.Combine(folder, "roundtables"));
         var path = Path.Combine(folder, "taskboard.json");
         Environment.SetEnvironmentVariable("TASKBOARD_DATA_FILE", path);
         return path;
+    }
+
+    /// <summary>Starts the stand-in on a free loopback port and points the server settings and keys at it.</summary>
+    public static ModelServerStub UseStub()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var stub = new ModelServerStub(port, "晴 +21°C");
+        Environment.SetEnvironmentVariable("TASKBOARD_DEEPSEEK_URL", stub.Url + "v1/chat/completions");
+        Environment.SetEnvironmentVariable("TASKBOARD_OPENAI_URL", stub.Url + "v1/responses");
+        Environment.SetEnvironmentVariable("TASKBOARD_WEATHER_URL", stub.Url + "?format=%C+%t&lang=zh");
+        Environment.SetEnvironmentVariable("TASKBOARD_DEEPSEEK_API_KEY", "test-key");
+        Environment.SetEnvironmentVariable("TASKBOARD_OPENAI_API_KEY", "test-key");
+        return stub;
     }
 }
