@@ -16,6 +16,7 @@ internal static class TestEnvironment
     internal static void Initialize()
     {
         Directory.CreateDirectory(Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
         Environment.SetEnvironmentVariable("HOME", Root);
         UseFreshFolder();
     }
