@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using TaskBoard.Models;
 
@@ -50,9 +51,9 @@ public sealed class TaskDataService
         Save(data);
     }
 
-    private static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+    private static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-    public string GetToday() => DateTime.Today.ToString("yyyy-MM-dd");
+    public string GetToday() => DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     public List<string> GetDates() => Load().Boards.Keys.Order().ToList();
 
