@@ -18,14 +18,14 @@ public sealed class BriefingService
             Stalled = list.Count(task => task.StatusEnum == TaskStatus.Stuck),
             Projects = list
                 .GroupBy(task => task.Project)
-                .Select(group => (Tasks: group.ToList(), Suggested: Pressing(group).FirstOrDefault()))
+                .Select(group => (Name: group.Key, Tasks: group.ToList(), Suggested: Pressing(group).FirstOrDefault()))
                 .OrderBy(project => project.Suggested is null ? 9 : PriorityOrder(project.Suggested))
                 .ThenByDescending(project => project.Tasks.Count(task => task.StatusEnum == TaskStatus.Stuck))
                 .ThenByDescending(project => project.Tasks.Count(task => task.StatusEnum != TaskStatus.Done))
-                .ThenBy(project => project.Tasks[0].Project)
+                .ThenBy(project => project.Name)
                 .Select(project => new ProjectSummary
                 {
-                    Name = project.Tasks[0].Project,
+                    Name = project.Name,
                     Total = project.Tasks.Count,
                     Done = project.Tasks.Count(task => task.StatusEnum == TaskStatus.Done),
                     DoneRate = project.Tasks.Count(task => task.StatusEnum == TaskStatus.Done) * 100d / project.Tasks.Count,
@@ -58,14 +58,15 @@ public sealed class BriefingService
                    (project.SuggestedTaskName == "" ? "，已经全部完成。" : $"，建议先关注「{project.SuggestedTaskName}」。")
         }));
 
-        var reminders = Pressing(list)
+        var pressing = Pressing(list).ToList();
+        var reminders = pressing
             .Where(task => task.StatusEnum == TaskStatus.Stuck || task.UnattendedDays > 3)
             .Select(task => task.StatusEnum == TaskStatus.Stuck ? $"「{task.Name}」已停滞" : $"「{task.Name}」已 {task.UnattendedDays} 天未关注")
             .ToList();
         if (reminders.Count > 0)
             segments.Add(new() { Type = "reminder", Title = "特别提醒", Text = string.Join("，", reminders) + "，看看是否需要调整。" });
 
-        var next = Pressing(list).FirstOrDefault();
+        var next = pressing.FirstOrDefault();
         segments.Add(new()
         {
             Type = "action",
