@@ -81,6 +81,17 @@ public class TaskBoardTests
         var edited = data.GetTasks(data.GetToday()).Single();
         Assert.Equal(("写第二章", "2030-01-31", "today_must"), (edited.NextStep, edited.DueDate, edited.EffectiveDailyPriority));
 
+        Assert.True(tool.TryCreatePlan($"任务 #{task.Id} 上一步改为 列好提纲", out var previous));
+        tool.Execute(previous);
+        Assert.True(tool.TryCreatePlan($"任务 #{task.Id} 下一步改为 完成第三章", out var next));
+        tool.Execute(next);
+        var stepped = data.GetTasks(data.GetToday()).Single();
+        Assert.Equal(("列好提纲", "完成第三章", "⏳待开始"), (stepped.PreviousStep, stepped.NextStep, stepped.Status));
+        Assert.True(tool.TryCreatePlan($"任务 #{task.Id} 已完成", out var done));
+        Assert.Equal(("status", "🟢已完成"), (done.Action, done.Value));
+        Assert.True(tool.TryCreatePlan($"归档已完成的任务 #{task.Id}", out var archive));
+        Assert.Equal(("archive", true), (archive.Action, archive.IsDangerous));
+
         Assert.True(tool.TryCreatePlan($"删除任务 #{task.Id}", out var delete));
         Assert.Equal(("delete", true), (delete.Action, delete.IsDangerous));
         Assert.False(tool.TryCreatePlan("把写论文改成进行中", out _));

@@ -32,7 +32,7 @@ public sealed class TaskToolService
         {
             return false;
         }
-        if (TryReadStatus(text, out var status))
+        if (!TryReadField(text, "项目|下一步|上一步|备注", out _) && !text.Contains("归档") && !text.Contains("删除") && TryReadStatus(text, out var status))
         {
             plan = new TaskActionPlan { Action = "status", TaskId = taskId, Value = status, Description = $"将任务 {taskId} 状态改为 {status}" };
             return true;
@@ -218,7 +218,7 @@ public sealed class TaskToolService
 
     private static bool TryReadField(string text, string field, out string value)
     {
-        value = Regex.Match(text, field + "(?:改为|设为|[:：])\\s*(?<v>[^，,；;]+)").Groups["v"].Value.Trim();
+        value = Regex.Match(text, "(?:" + field + ")(?:改为|设为|[:：])\\s*(?<v>[^，,；;]+)").Groups["v"].Value.Trim();
         return value != "";
     }
 
