@@ -30,10 +30,10 @@ public sealed class SpeechInputService : IDisposable
     }
 
     /// <summary>Begin recording (non-blocking). Call Stop() or RecognizeAsync to finish.</summary>
-    public void Start()
+    public Task Start()
     {
-        if (!IsAvailable || _recording || _initializing) return;
-        _ = StartInternalAsync();
+        if (!IsAvailable || _recording || _initializing) return Task.CompletedTask;
+        return StartInternalAsync();
     }
 
     public void Stop()
@@ -47,13 +47,14 @@ public sealed class SpeechInputService : IDisposable
     {
         var tcs = new TaskCompletionSource<string>();
         var final = "";
-        Action<string> partialHandler = t => onPartial(t);
+        // An empty partial means the recording ended with no transcript.
+        Action<string> partialHandler = t => { onPartial(t); if (t == "") tcs.TrySetResult(""); };
         Action<string> finalHandler = t => { final = t; tcs.TrySetResult(final); };
         PartialResult += partialHandler;
         FinalResult += finalHandler;
         try
         {
-            Start();
+            await Start();
             if (!IsListening && string.IsNullOrEmpty(final)) return "";
             await tcs.Task;
             return final;
@@ -88,6 +89,8 @@ public sealed class SpeechInputService : IDisposable
         }
         catch (Exception ex)
         {
+            try { _waveIn?.Dispose(); } catch { }
+            _waveIn = null;
             Status?.Invoke("无法开启麦克风：" + ex.Message);
         }
         finally
@@ -125,7 +128,15 @@ public sealed class SpeechInputService : IDisposable
         Status?.Invoke("🧠 识别中…");
         PartialResult?.Invoke("识别中…");
 
-        var text = await TranscribeAsync(pcm);
+        var text = "";
+        try
+        {
+            text = await TranscribeAsync(pcm);
+        }
+        catch (Exception ex)
+        {
+            Status?.Invoke("语音识别失败：" + ex.Message);
+        }
         text = CleanTranscript(text);
         if (!string.IsNullOrWhiteSpace(text))
             FinalResult?.Invoke(text);
@@ -172,9 +183,9 @@ public sealed class SpeechInputService : IDisposable
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         cleaned = System.Text.RegularExpressions.Regex.Replace(cleaned, @"\s+", " ").Trim();
         // Collapse immediate duplicate halves ("传铲反铲 传铲反铲")
-        if (cleaned.Length >= 4 && cleaned.Length % 2 == 0)
+        if (cleaned.Length >= 4)
         {
-            var half = cleaned.Length / 2;
+            var half = (cleaned.Length + 1) / 2;
             var a = cleaned[..half].Trim();
             if (string.Equals(a, cleaned[half..].Trim(), StringComparison.OrdinalIgnoreCase))
                 cleaned = cleaned[..half].Trim();
