@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         var diary = new DiaryEntry
         {
             EntryId = Guid.NewGuid().ToString("N"),
-            Date = DateTime.Today.ToString("yyyy-MM-dd"),
+            Date = _currentDiaryDate,
             Content = "",
             CreatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             UpdatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
@@ -741,7 +741,7 @@ public partial class MainWindow : Window
                 return false;
         }
 
-        if (string.IsNullOrWhiteSpace(action.Value)) return false;
+        if (string.IsNullOrWhiteSpace(action.Value) && action.Action != "time") return false;
 
         _tasks.UpdateTask(task);
         reply = $"已更新「{task.Name}」：{GetChatActionLabel(action.Action)}设为“{GetChatActionValueLabel(action.Action, action.Value)}”。";

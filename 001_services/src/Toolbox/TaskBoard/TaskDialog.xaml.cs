@@ -70,7 +70,9 @@ namespace TaskBoard
 
         private void SetupProjectComboBox()
         {
-            ProjectComboBox.ItemsSource = TaskService.DefaultProjects;
+            ProjectComboBox.ItemsSource = _task is null || string.IsNullOrWhiteSpace(_task.Project) || TaskService.DefaultProjects.Contains(_task.Project)
+                ? TaskService.DefaultProjects
+                : TaskService.DefaultProjects.Append(_task.Project).ToList();
         }
 
         private void SetupPriorityPanel()
