@@ -43,7 +43,7 @@ public class GridLengthAnimation : AnimationTimeline
         var to = To.Value.Value;
         var progress = animationClock.CurrentProgress ?? 1;
 
-        return new GridLength(from + (to - from) * progress);
+        return new GridLength(from + (to - from) * progress, To.Value.GridUnitType);
     }
 
     protected override Freezable CreateInstanceCore()

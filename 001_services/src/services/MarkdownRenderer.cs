@@ -126,6 +126,12 @@ public static class MarkdownRenderer
                 inList = false;
             }
 
+            if (isListItem && !inList && current.Count > 0)
+            {
+                result.Add(string.Join("\n", current));
+                current.Clear();
+            }
+
             if (isListItem) inList = true;
 
             current.Add(line);

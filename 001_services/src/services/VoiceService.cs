@@ -10,13 +10,15 @@ public sealed class VoiceService
     public Task SpeakAndWaitAsync(string text)
     {
         var done = new TaskCompletionSource();
+        var prompt = new Prompt(text);
         void OnCompleted(object? sender, SpeakCompletedEventArgs e)
         {
+            if (e.Prompt != prompt) return;
             _synthesizer.SpeakCompleted -= OnCompleted;
             done.TrySetResult();
         }
         _synthesizer.SpeakCompleted += OnCompleted;
-        _synthesizer.SpeakAsync(text);
+        _synthesizer.SpeakAsync(prompt);
         return done.Task;
     }
 
