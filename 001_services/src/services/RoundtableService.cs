@@ -44,7 +44,8 @@ public sealed class RoundtableService
             throw new System.InvalidOperationException("这场圆桌已经结束。");
         session.Status = RoundtableStatus.Running;
         session.CurrentRound++;
-        var previousRounds = string.Join("\n", session.Messages.Select(item => $"{item.Role}：{item.Content}"));
+        var previousRounds = string.Join("\n", session.Messages.Where(item => item.Status == "completed")
+            .Select(item => $"{item.Role}：{item.Content}"));
         var participants = string.IsNullOrWhiteSpace(participantId)
             ? session.Participants.Where(item => item.Enabled).OrderBy(item => item.Order)
             : session.Participants.Where(item => item.Id == participantId);

@@ -69,20 +69,20 @@ public sealed class AssistantService
         "场景6 — 完成确认：\r\n触发词：做完了、完成了、打卡、搞定了\r\n→ 确认完成，顺势推荐下一个可做的任务\r\n\r\n" +
         "场景7 — 进度对比：\r\n触发词：这周、最近、这个月、进展\r\n→ 汇报已完成vs待处理，对比上次的变化\r\n\r\n" +
         "场景8 — 情绪回应：\r\n触发词：不想做、好累、没动力、烦躁、没状态\r\n→ 先共情一句，再给一个最小的行动建议（只做1件5分钟的事）\r\n\r\n" +
-        "场景9 — 新建/修改/批量操作：\\n" +
-        "触发词：加、添加、新建、改成、改一下、删掉、归档、恢复、全部、所有、批量、每个\\n" +
-        "→ 从完整任务清单中找到具体任务ID，提出具体的 CLI 操作命令列表。\\n" +
-        "→ 每个命令一行，格式为命令行参数（不含 taskboard 前缀）。\\n" +
-        "→ 可用命令：add/status/priority/checkin/edit/delete/archive/restore\\n" +
-        "→ 关键规则：\\n" +
-        "  · add：--name 名称 [--project 项目] [--priority P0-P3] [--status 待开始|进行中|已完成|已停滞] [--date 日期]\\n" +
-        "  · edit：--id ID [--name 新名] [--project 新项目] [--priority P0-P3] [--status 新状态] [--date 日期] [--previous-step 上一步] [--next-step 下一步]\\n" +
-        "  · status：--id ID --value 待开始|进行中|已完成|已停滞\\n" +
-        "  · priority：--id ID --value P0|P1|P2|P3\\n" +
-        "  · checkin：--id ID\\n" +
-        "  · delete：--id ID（危险，需提醒用户确认）\\n" +
-        "  · archive：--id ID\\n" +
-        "  · restore：--id ID\\n" +
+        "场景9 — 新建/修改/批量操作：\r\n" +
+        "触发词：加、添加、新建、改成、改一下、删掉、归档、恢复、全部、所有、批量、每个\r\n" +
+        "→ 从完整任务清单中找到具体任务ID，提出具体的 CLI 操作命令列表。\r\n" +
+        "→ 每个命令一行，格式为命令行参数（不含 taskboard 前缀）。\r\n" +
+        "→ 可用命令：add/status/priority/checkin/edit/delete/archive/restore\r\n" +
+        "→ 关键规则：\r\n" +
+        "  · add：--name 名称 [--project 项目] [--priority P0-P3] [--status 待开始|进行中|已完成|已停滞] [--date 日期]\r\n" +
+        "  · edit：--id ID [--name 新名] [--project 新项目] [--priority P0-P3] [--status 新状态] [--date 日期] [--previous-step 上一步] [--next-step 下一步]\r\n" +
+        "  · status：--id ID --value 待开始|进行中|已完成|已停滞\r\n" +
+        "  · priority：--id ID --value P0|P1|P2|P3\r\n" +
+        "  · checkin：--id ID\r\n" +
+        "  · delete：--id ID（危险，需提醒用户确认）\r\n" +
+        "  · archive：--id ID\r\n" +
+        "  · restore：--id ID\r\n" +
         "→ 批量操作的输出格式：用一个代码块包裹所有命令，每行一条。\r\n\r\n" +
         "场景10 — 其他：\r\n→ 先用数据回答，再给建议\r\n\r\n" +
         "【上下文理解规则】\r\n" +
@@ -128,7 +128,16 @@ public sealed class AssistantService
             var role = r == "你" ? "user" : "assistant";
             history.Add((role, $"{r}：{t}"));
         }
-        return await _llm.AskAsync(sb.ToString(), history);
+        try
+        {
+            var reply = await _llm.AskAsync(sb.ToString(), history);
+            return string.IsNullOrWhiteSpace(reply) ? fallback : reply;
+        }
+        catch (Exception ex)
+        {
+            LogService.Error($"任务管家回复失败：{ex.Message}");
+            return fallback;
+        }
     }
 
     // =====================================================================
@@ -186,7 +195,8 @@ public sealed class AssistantService
             if (start < 0 || end <= start) return null;
 
             var json = text[start..(end + 1)];
-            var root = JsonDocument.Parse(json).RootElement;
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
 
             var actionValue = root.GetProperty("action").GetString();
             if (actionValue == "none") return null;
@@ -263,7 +273,8 @@ public sealed class AssistantService
 
             var json = text[start..(end + 1)];
             LogService.Info($"[TryParseActionAsync] 提取的JSON：{json}");
-            var root = JsonDocument.Parse(json).RootElement;
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
 
             var actionValue = root.GetProperty("action").GetString();
             LogService.Info($"[TryParseActionAsync] 解析结果：action={actionValue}");
