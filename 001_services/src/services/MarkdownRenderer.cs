@@ -119,17 +119,11 @@ public static class MarkdownRenderer
                 inList = false;
             }
 
-            if (isHeading && current.Count > 0)
+            if ((isHeading || isListItem && !inList) && current.Count > 0)
             {
                 result.Add(string.Join("\n", current));
                 current.Clear();
                 inList = false;
-            }
-
-            if (isListItem && !inList && current.Count > 0)
-            {
-                result.Add(string.Join("\n", current));
-                current.Clear();
             }
 
             if (isListItem) inList = true;
