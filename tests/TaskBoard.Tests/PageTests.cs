@@ -23,8 +23,8 @@ public class PageTests
     [Fact]
     public void PageAndWindowSpeakTheSameMessages()
     {
-        var window = Read("001_services/src/TaskBoard.V2/MainWindow.xaml.cs");
-        var page = Read("001_services/src/TaskBoard.V2/Assets/App.html");
+        var window = Read("TaskBoard.V2/MainWindow.xaml.cs");
+        var page = Read("TaskBoard.V2/Assets/App.html");
 
         var handledByWindow = Matches(Between(window, "switch (root.GetProperty(\"type\")", "catch (Exception ex)"), "case \"(\\w+)\":");
         handledByWindow.Remove("restore"); // sent by the tray icon, not the page
