@@ -148,7 +148,7 @@ public partial class MainWindow : Window
                 case "speakCompanion": await SpeakCompanionAsync(root.GetProperty("text").GetString() ?? ""); break;
                 case "stopSpeaking": _voice.Stop(); await PostAsync(new { type = "voiceState", speaking = false }); break;
                 case "clearConversation": _chatHistory.Clear(); await PostAsync(new { type = "chatReply", clear = true }); break;
-                case "restore": RestoreFromCorner(); break;
+                case "restore": RestoreFromTray(); break;
             }
         }
         catch (Exception ex)
@@ -949,7 +949,7 @@ public partial class MainWindow : Window
     private WinForms.NotifyIcon CreateTrayIcon()
     {
         var menu = new WinForms.ContextMenuStrip();
-        menu.Items.Add("打开澄心日记", null, (_, _) => RestoreFromCorner());
+        menu.Items.Add("打开澄心日记", null, (_, _) => RestoreFromTray());
         menu.Items.Add(new WinForms.ToolStripSeparator());
         menu.Items.Add("退出", null, (_, _) => Dispatcher.Invoke(Close));
         var icon = new WinForms.NotifyIcon
@@ -959,7 +959,7 @@ public partial class MainWindow : Window
             ContextMenuStrip = menu,
             Visible = true
         };
-        icon.DoubleClick += (_, _) => RestoreFromCorner();
+        icon.DoubleClick += (_, _) => RestoreFromTray();
         return icon;
     }
 
@@ -975,7 +975,7 @@ public partial class MainWindow : Window
         return SystemIcons.Application;
     }
 
-    private void MinimizeToCorner()
+    private void MinimizeToTray()
     {
         if (!IsVisible) return;
 
@@ -1004,11 +1004,11 @@ public partial class MainWindow : Window
         }
     }
 
-    private void RestoreFromCorner()
+    private void RestoreFromTray()
     {
         if (!Dispatcher.CheckAccess())
         {
-            Dispatcher.Invoke(RestoreFromCorner);
+            Dispatcher.Invoke(RestoreFromTray);
             return;
         }
 
@@ -1028,6 +1028,6 @@ public partial class MainWindow : Window
     private void OnWindowStateChanged(object? sender, EventArgs e)
     {
         if (WindowState == WindowState.Minimized && !_isRestoringFromTray)
-            MinimizeToCorner();
+            MinimizeToTray();
     }
 }
