@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     private readonly MultiModelService _models = new();
     private readonly AssistantService _taskAssistant = new();
     private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
-    private List<TaskBoard.Models.TaskItem> _pendingCandidates = [];
+    private List<TaskItem> _pendingCandidates = [];
     private string _currentDiaryDate = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     private string _readAloudMode = "off";
     private WebView2? _webView;
@@ -269,8 +269,8 @@ public partial class MainWindow : Window
         PostAsync(new { type = "diaryStreak", streak = BuildDiaryStreak(_diaries.GetAllDiaries()) });
 
     private static object BuildCycleSummary(
-        IEnumerable<TaskBoard.Models.TaskItem> activeTasks,
-        IEnumerable<TaskBoard.Models.TaskItem> archivedTasks,
+        IEnumerable<TaskItem> activeTasks,
+        IEnumerable<TaskItem> archivedTasks,
         string cycle)
     {
         var today = DateTime.Today;
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
             return false;
         var task = id > 0
             ? _tasks.GetAllActiveTasks().FirstOrDefault(item => item.Id == id)
-            : new TaskBoard.Models.TaskItem();
+            : new TaskItem();
         if (task is null) return false;
         task.Name = root.GetProperty("name").GetString()?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(task.Name)) return false;
@@ -666,7 +666,7 @@ public partial class MainWindow : Window
 
     private bool TryApplyChatTaskAction(
         ExtractedAction action,
-        IReadOnlyCollection<TaskBoard.Models.TaskItem> tasks,
+        IReadOnlyCollection<TaskItem> tasks,
         out string reply)
     {
         reply = "";
@@ -834,10 +834,10 @@ public partial class MainWindow : Window
         });
     }
 
-    private static IEnumerable<TaskBoard.Models.TaskItem> RemoveDuplicateCandidates(
-        IEnumerable<TaskBoard.Models.TaskItem> generated, IReadOnlyCollection<TaskBoard.Models.TaskItem> existing)
+    private static IEnumerable<TaskItem> RemoveDuplicateCandidates(
+        IEnumerable<TaskItem> generated, IReadOnlyCollection<TaskItem> existing)
     {
-        var candidates = new List<TaskBoard.Models.TaskItem>();
+        var candidates = new List<TaskItem>();
         foreach (var candidate in generated)
         {
             var duplicatesExisting = existing.Any(task => AreLikelyDuplicate(candidate, task));
@@ -847,7 +847,7 @@ public partial class MainWindow : Window
         return candidates;
     }
 
-    private static bool AreLikelyDuplicate(TaskBoard.Models.TaskItem left, TaskBoard.Models.TaskItem right)
+    private static bool AreLikelyDuplicate(TaskItem left, TaskItem right)
     {
         var leftName = NormalizeForComparison(left.Name);
         var rightName = NormalizeForComparison(right.Name);
@@ -925,7 +925,7 @@ public partial class MainWindow : Window
         await PostAsync(new { type = "toast", text = added == 0 ? "已保留现有任务，下周期不新增任务" : $"下周期已加入 {added} 项新任务" });
     }
 
-    private object ToTaskDto(TaskBoard.Models.TaskItem task) => new
+    private object ToTaskDto(TaskItem task) => new
     {
         id = task.Id, name = task.Name, project = task.Project, previousStep = task.PreviousStep,
         nextStep = task.NextStep, status = task.Status, statusDisplay = task.StatusDisplay,

@@ -6,15 +6,15 @@ using TaskBoard.Models;
 namespace TaskBoard.Services;
 
 /// <summary>
-/// v2.0 圆桌：用户显式调用的一次模型请求。
+/// 圆桌：用户显式调用的一次模型请求。
 /// 密钥从环境变量读取；目前只有兼容 OpenAI 接口的服务商可用，请求体不携带工具。
 /// </summary>
 public sealed class MultiModelService
 {
-    private static readonly HttpClient Client = new() { Timeout = System.TimeSpan.FromSeconds(60) };
+    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(60) };
     private sealed record ProviderDefinition(string Name, string EnvironmentVariable, string Endpoint, string DefaultModel, bool OpenAiCompatible);
 
-    private static readonly Dictionary<string, ProviderDefinition> Providers = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, ProviderDefinition> Providers = new(StringComparer.OrdinalIgnoreCase)
     {
         ["deepseek"] = new("DeepSeek", "TASKBOARD_DEEPSEEK_API_KEY", "https://api.deepseek.com/v1/chat/completions", "deepseek-v4-flash", true),
         ["openai"] = new("OpenAI", "TASKBOARD_OPENAI_API_KEY", "https://api.openai.com/v1/responses", "gpt-5.6-terra", true),
@@ -35,10 +35,10 @@ public sealed class MultiModelService
     public void SaveApiKey(string provider, string key)
     {
         if (!Providers.TryGetValue(provider, out var definition))
-            throw new System.InvalidOperationException("不支持的模型服务商。");
+            throw new InvalidOperationException("不支持的模型服务商。");
         var normalized = string.IsNullOrWhiteSpace(key) ? null : key.Trim();
-        System.Environment.SetEnvironmentVariable(definition.EnvironmentVariable, normalized);
-        System.Environment.SetEnvironmentVariable(definition.EnvironmentVariable, normalized, System.EnvironmentVariableTarget.User);
+        Environment.SetEnvironmentVariable(definition.EnvironmentVariable, normalized);
+        Environment.SetEnvironmentVariable(definition.EnvironmentVariable, normalized, EnvironmentVariableTarget.User);
     }
 
     public async Task<string> AskAsync(string provider, string model, string systemPrompt, string userPrompt)
@@ -49,7 +49,7 @@ public sealed class MultiModelService
         if (string.IsNullOrWhiteSpace(key)) throw new InvalidOperationException($"请先在设置中配置 {definition.Name} API Key。");
 
         using var request = new HttpRequestMessage(HttpMethod.Post,
-            System.Environment.GetEnvironmentVariable($"TASKBOARD_{provider.ToUpperInvariant()}_URL") ?? definition.Endpoint);
+            Environment.GetEnvironmentVariable($"TASKBOARD_{provider.ToUpperInvariant()}_URL") ?? definition.Endpoint);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
         var actualModel = string.IsNullOrWhiteSpace(model) ? definition.DefaultModel : model;
         var body = provider.Equals("openai", StringComparison.OrdinalIgnoreCase)
@@ -91,6 +91,6 @@ public sealed class MultiModelService
         return content ?? throw new InvalidOperationException("模型没有返回内容。");
     }
 
-    private static string GetKey(string name) => System.Environment.GetEnvironmentVariable(name)
-        ?? System.Environment.GetEnvironmentVariable(name, System.EnvironmentVariableTarget.User);
+    private static string GetKey(string name) => Environment.GetEnvironmentVariable(name)
+        ?? Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.User);
 }

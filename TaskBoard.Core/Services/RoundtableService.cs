@@ -41,7 +41,7 @@ public sealed class RoundtableService
         string? followUp = null, string? participantId = null)
     {
         if (session.Status is RoundtableStatus.Summarizing or RoundtableStatus.Completed)
-            throw new System.InvalidOperationException("这场圆桌已经结束。");
+            throw new InvalidOperationException("这场圆桌已经结束。");
         session.Status = RoundtableStatus.Running;
         session.CurrentRound++;
         var previousRounds = string.Join("\n", session.Messages.Where(item => item.Status == "completed")
@@ -69,7 +69,7 @@ public sealed class RoundtableService
                     "你是澄心圆桌中的独立伙伴。尊重用户、不替用户决定、不虚构事实，输出简洁而有辨识度。", userPrompt);
                 message.Status = "completed";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 message.Content = ex.Message;
                 message.Status = "failed";
@@ -85,9 +85,9 @@ public sealed class RoundtableService
     {
         var transcript = string.Join("\n\n", session.Messages.Where(item => item.Status == "completed")
             .Select(item => $"【{item.Role}】{item.Content}"));
-        if (string.IsNullOrWhiteSpace(transcript)) throw new System.InvalidOperationException("还没有可生成纪要的有效发言。");
+        if (string.IsNullOrWhiteSpace(transcript)) throw new InvalidOperationException("还没有可生成纪要的有效发言。");
         var moderator = session.Participants.FirstOrDefault(item => item.Enabled)
-            ?? throw new System.InvalidOperationException("没有可用的主持伙伴。");
+            ?? throw new InvalidOperationException("没有可用的主持伙伴。");
         session.Status = RoundtableStatus.Summarizing;
         _store.Save(session);
         var userPrompt = $"""
@@ -108,7 +108,7 @@ public sealed class RoundtableService
                 jsonMatch.Success ? jsonMatch.Value : raw,
                 new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             LogService.Error("圆桌纪要生成失败：" + ex.Message);
             session.Status = RoundtableStatus.Paused;

@@ -7,33 +7,33 @@ namespace TaskBoard.Services;
 public sealed class RoundtableStore
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-    private static string Root => System.Environment.GetEnvironmentVariable("TASKBOARD_ROUNDTABLE_DIR")
-        ?? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+    private static string Root => Environment.GetEnvironmentVariable("TASKBOARD_ROUNDTABLE_DIR")
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "TaskBoard", "roundtables");
 
     public void Save(RoundtableSession session)
     {
-        System.IO.Directory.CreateDirectory(Root);
-        session.UpdatedAt = System.DateTime.Now;
-        var path = System.IO.Path.Combine(Root, session.Id + ".json");
+        Directory.CreateDirectory(Root);
+        session.UpdatedAt = DateTime.Now;
+        var path = Path.Combine(Root, session.Id + ".json");
         var temp = path + ".tmp";
-        System.IO.File.WriteAllText(temp, JsonSerializer.Serialize(session, Json));
-        System.IO.File.Move(temp, path, true);
+        File.WriteAllText(temp, JsonSerializer.Serialize(session, Json));
+        File.Move(temp, path, true);
     }
 
     public RoundtableSession? Load(string id)
     {
-        var path = System.IO.Path.Combine(Root, id + ".json");
-        if (!System.IO.File.Exists(path)) return null;
-        try { return JsonSerializer.Deserialize<RoundtableSession>(System.IO.File.ReadAllText(path), Json); }
-        catch (System.Exception ex) { LogService.Error("圆桌记录读取失败：" + ex.Message); return null; }
+        var path = Path.Combine(Root, id + ".json");
+        if (!File.Exists(path)) return null;
+        try { return JsonSerializer.Deserialize<RoundtableSession>(File.ReadAllText(path), Json); }
+        catch (Exception ex) { LogService.Error("圆桌记录读取失败：" + ex.Message); return null; }
     }
 
     public IReadOnlyList<RoundtableSession> ListForDiary(string diaryId)
     {
-        if (!System.IO.Directory.Exists(Root)) return System.Array.Empty<RoundtableSession>();
-        return System.IO.Directory.EnumerateFiles(Root, "*.json")
-            .Select(path => Load(System.IO.Path.GetFileNameWithoutExtension(path)))
+        if (!Directory.Exists(Root)) return Array.Empty<RoundtableSession>();
+        return Directory.EnumerateFiles(Root, "*.json")
+            .Select(path => Load(Path.GetFileNameWithoutExtension(path)))
             .Where(item => item is not null && item.DiaryId == diaryId)
             .OrderByDescending(item => item!.UpdatedAt)
             .Cast<RoundtableSession>()
@@ -42,7 +42,7 @@ public sealed class RoundtableStore
 
     public void Delete(string id)
     {
-        var path = System.IO.Path.Combine(Root, id + ".json");
-        if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
+        var path = Path.Combine(Root, id + ".json");
+        if (File.Exists(path)) File.Delete(path);
     }
 }

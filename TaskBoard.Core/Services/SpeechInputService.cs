@@ -1,3 +1,5 @@
+using System.Text;
+using System.Text.RegularExpressions;
 using NAudio.Wave;
 using Whisper.net;
 
@@ -156,7 +158,7 @@ public sealed class SpeechInputService : IDisposable
         try
         {
             using var stream = File.OpenRead(wav);
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             await foreach (var segment in _processor.ProcessAsync(stream))
                 sb.Append(segment.Text);
             return sb.ToString().Trim();
@@ -172,16 +174,16 @@ public sealed class SpeechInputService : IDisposable
     {
         if (string.IsNullOrWhiteSpace(text)) return "";
         // Remove parenthetical subtitle/caption credits
-        var cleaned = System.Text.RegularExpressions.Regex.Replace(
+        var cleaned = Regex.Replace(
             text, @"[（(\[]\s*(?:字幕|字幕\s*[:：]|subtitles?|captions?).*?[）)\]]", "",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        cleaned = System.Text.RegularExpressions.Regex.Replace(
+            RegexOptions.IgnoreCase);
+        cleaned = Regex.Replace(
             cleaned, @"(?:字幕制作|字幕提供|校对|翻译)\s*[:：]?\s*[A-Za-z0-9 ._-]+", "",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        cleaned = System.Text.RegularExpressions.Regex.Replace(
+            RegexOptions.IgnoreCase);
+        cleaned = Regex.Replace(
             cleaned, @"\b(?:K\s*Moss|Amara\.org)\b", "",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        cleaned = System.Text.RegularExpressions.Regex.Replace(cleaned, @"\s+", " ").Trim();
+            RegexOptions.IgnoreCase);
+        cleaned = Regex.Replace(cleaned, @"\s+", " ").Trim();
         // Collapse immediate duplicate halves ("传铲反铲 传铲反铲")
         if (cleaned.Length >= 4)
         {
@@ -261,7 +263,7 @@ public sealed class SpeechInputService : IDisposable
             // Always recognize in Chinese.
             _processor = _factory.CreateBuilder()
                 .WithLanguage("zh")
-                .WithThreads(System.Math.Clamp(Environment.ProcessorCount - 1, 2, 8))
+                .WithThreads(Math.Clamp(Environment.ProcessorCount - 1, 2, 8))
                 .WithNoContext()
                 .Build();
         }
