@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             Tags = tags ?? current?.Tags ?? [],
             CreatedAt = current?.CreatedAt ?? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             UpdatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-            GeneratedTaskIds = current?.GeneratedTaskIds ?? new() { }
+            GeneratedTaskIds = current?.GeneratedTaskIds ?? []
         };
         _diaries.SaveDiary(diary);
         _currentDiaryId = diary.EntryId;

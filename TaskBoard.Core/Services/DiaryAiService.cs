@@ -58,8 +58,7 @@ public sealed class DiaryAiService
             dueDate = task.DueDate,
             dailyPriority = task.EffectiveDailyPriority
         }))
-        .Replace("previousStep", "prevStep")
-        .Replace("nextStep", "nextStep");
+        .Replace("previousStep", "prevStep");
         var previousTasksJson = JsonSerializer.Serialize((previousTasks ?? Enumerable.Empty<TaskItem>()).Select(task => new
         {
             id = task.Id,

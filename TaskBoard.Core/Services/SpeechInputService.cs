@@ -188,9 +188,9 @@ public sealed class SpeechInputService : IDisposable
         if (cleaned.Length >= 4)
         {
             var half = (cleaned.Length + 1) / 2;
-            var a = cleaned[..half].Trim();
-            if (string.Equals(a, cleaned[half..].Trim(), StringComparison.OrdinalIgnoreCase))
-                cleaned = cleaned[..half].Trim();
+            var firstHalf = cleaned[..half].Trim();
+            if (string.Equals(firstHalf, cleaned[half..].Trim(), StringComparison.OrdinalIgnoreCase))
+                cleaned = firstHalf;
         }
         return cleaned;
     }

@@ -16,7 +16,6 @@ public sealed class TaskToolService
 
     public bool TryCreatePlan(string text, out TaskActionPlan plan)
     {
-        plan = new TaskActionPlan();
         if (TryCreateAddPlan(text, out plan))
         {
             return true;
@@ -199,8 +198,6 @@ public sealed class TaskToolService
         priority = string.IsNullOrWhiteSpace(priority) ? "🟠P1" : priority;
         status = string.IsNullOrWhiteSpace(status) ? "⏳待开始" : status;
         date = string.IsNullOrWhiteSpace(date) ? _data.GetToday() : date;
-        previousStep = previousStep ?? "";
-        next = next ?? "";
         plan = new TaskActionPlan
         {
             Action = "create",
